@@ -89,12 +89,12 @@ namespace PelraNix {
         /// <summary>
         /// Depends on the declaration order of PinKind.
         /// </summary>
-        internal bool IsLive { get { return Kind >= PinKind.Player; } }
+        internal bool IsLive { get { return Kind >= PinKind.Ship; } }
         internal bool IsDiscovery {
             get { return Kind == PinKind.Ore || Kind == PinKind.Dungeon; }
         }
         internal bool MatchesGrave(long owner, uint marker) {
-            return Kind == PinKind.Death && Icon == "Death" && owner != 0 && marker != 0 &&
+            return Kind == PinKind.Manual && Icon == "Death" && owner != 0 && marker != 0 &&
                    ObjectUser == owner && ObjectId == marker;
         }
         internal string ObjectKey { get { return ObjectUser.ToString(CultureInfo.InvariantCulture) + ":" + ObjectId.ToString(CultureInfo.InvariantCulture); } }
@@ -124,15 +124,15 @@ namespace PelraNix {
 
         /// <summary>
         /// NaN is tested on its own because it fails every comparison, while an infinite coordinate
-        /// fails the 50000 bound. A death pin needs a 32-hex-digit Guid id and no percent. Every
+        /// fails the 50000 bound. A manual pin needs a 32-hex-digit Guid id and no percent. Every
         /// other kind needs its canonical id plus a dungeon kind, an ore prefab or a non-zero
         /// object reference.
         /// </summary>
         internal bool IsValid() {
             if (Name.Length > 200 || Id.Length > 90 || Icon.Length > 80 || Math.Abs(X) > 50000 || Math.Abs(Y) > 50000 || Math.Abs(Z) > 50000 ||
                 float.IsNaN(X) || float.IsNaN(Y) || float.IsNaN(Z) || Color < 0 || Color > 7 || Percent < -1 || Percent > 100 ||
-                (byte)Kind > (byte)PinKind.GiantBrain || Revision < 0 || (OrePrefab != 0 && Kind != PinKind.Ore)) return false;
-            if (Kind == PinKind.Death) { Guid unusedOwner; return Guid.TryParseExact(Id, "N", out unusedOwner) && Percent == -1; }
+                (byte)Kind > (byte)PinKind.ArtisanCrate || Revision < 0 || (OrePrefab != 0 && Kind != PinKind.Ore)) return false;
+            if (Kind == PinKind.Manual) { Guid unusedOwner; return Guid.TryParseExact(Id, "N", out unusedOwner) && Percent == -1; }
             return Id == CanonicalId && (Kind == PinKind.Dungeon || OrePrefab != 0 || (ObjectId != 0 && ObjectUser != 0));
         }
 
@@ -184,7 +184,7 @@ namespace PelraNix {
             if (!candidate.IsValid()) return false;
             if (current == null && Pins.Count >= Capacity) return false;
             PinRecord record = candidate.Copy();
-            if (record.Kind == PinKind.Death) {
+            if (record.Kind == PinKind.Manual) {
                 // The candidate must carry the revision it was based on, 0 for a new pin, so a
                 // stale edit is rejected.
                 if (record.Revision != (current == null ? 0 : current.Revision)) return false;
@@ -231,10 +231,10 @@ namespace PelraNix {
         }
 
         /// <summary>
-        /// Only death pins are deleted here, and only at the revision the caller last saw.
+        /// Only manual pins are deleted here, and only at the revision the caller last saw.
         /// </summary>
         internal bool DeleteManual(string id, int revision, out PinRecord current) {
-            if (!Pins.TryGetValue(id, out current) || current.Kind != PinKind.Death || current.Revision != revision) return false;
+            if (!Pins.TryGetValue(id, out current) || current.Kind != PinKind.Manual || current.Revision != revision) return false;
             Pins.Remove(id);
             return true;
         }

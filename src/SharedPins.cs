@@ -12,7 +12,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using PelraNix;
-using TalmeVikUtils;
 using UnityEngine;
 
 namespace PelraNix;
