@@ -142,6 +142,10 @@ static class Program {
         case "edit":
             var dialog = Companion("SeneaLUI.Map.PinDialog")?.GetField("Instance").GetValue(null);
             var edited = part[0] == "edit" ? Nearest(map, At(1)) : null;
+            if (part[0] == "edit" && edited == null) {
+                Console.WriteLine("no pin at " + At(1));
+                return;
+            }
             dialog?.GetType().GetMethod("Submit").Invoke(dialog, new object[] {
                 edited?.m_pos ?? At(1), edited, Rest(6), int.Parse(part[3]), int.Parse(part[4]), bool.Parse(part[5])
             });

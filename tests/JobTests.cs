@@ -290,8 +290,8 @@ public class JobTests {
         alice.WaitFor(line => line.EndsWith("SNO|Swamp Hut"));
         alice.Send("goto 0 190");
         var pins = alice.MapShows("\"Karve\"");
-        Assert.DoesNotContain(pins, pin => pin.Contains("Barrel") || pin.Contains("Stone"));
-        Assert.DoesNotContain(alice.Lines, line => line.Contains("SNO|Barrel") || line.Contains("SNO|Stone"));
+        Assert.DoesNotContain(pins, pin => pin.Contains("(150, 0, -100)") || pin.Contains("(156, 0, -104)"));
+        Assert.Single(alice.Lines, line => line.Contains("SNO|"));
         Assert.DoesNotContain("4242:5", File.ReadAllText(Path.Combine(saved, "Alice.discoveries")));
     }
 

@@ -124,7 +124,6 @@ public class ZNetPeer {
     public ZRpc m_rpc;
     public Vector3 m_refPos;
     public bool m_server;
-    public long m_uid;
     public string m_playerName = "";
     public ZDOID m_characterID;
     public bool m_publicRefPos;
@@ -213,7 +212,6 @@ public class ZNet : MonoBehaviour {
         peer.m_rpc.Register<ZPackage>("ServerHandshake", (rpc, package) => {
             world = new World(package.ReadString(), package.ReadLong(), null);
             Game.m_worldLevel = package.ReadInt();
-            peer.m_uid = package.ReadLong();
             peer.m_ready = true;
             Console.WriteLine("[Info: ZNet] Connected to world " + world.m_name);
         });
@@ -227,7 +225,6 @@ public class ZNet : MonoBehaviour {
         Send(peer, "PeerInfo", package => {
             package.Write(playerName);
             package.Write(publicPosition);
-            package.Write(ZDOMan.instance.m_sessionID);
         });
     }
 
@@ -268,13 +265,11 @@ public class ZNet : MonoBehaviour {
         peer.m_rpc.Register<ZPackage>("PeerInfo", (rpc, package) => {
             peer.m_playerName = package.ReadString();
             peer.m_publicRefPos = package.ReadBool();
-            peer.m_uid = package.ReadLong();
             peer.m_ready = true;
             Send(peer, "ServerHandshake", reply => {
                 reply.Write(world.m_name);
                 reply.Write(world.m_uid);
                 reply.Write(Game.m_worldLevel);
-                reply.Write(ZDOMan.instance.m_sessionID);
             });
             ZDOMan.instance.SendAll(peer);
             Console.WriteLine("[Info: ZNet] " + peer.m_playerName + " joined");

@@ -83,7 +83,6 @@ public class ZDO {
     public bool IsValid() { return valid; }
     public int GetPrefab() { return prefab; }
     public Vector3 GetPosition() { return position; }
-    public long GetOwner() { return owner; }
     public bool IsOwner() { return owner == ZDOMan.instance.m_sessionID; }
 
     public void SetPosition(Vector3 value) {
@@ -91,11 +90,6 @@ public class ZDO {
         Vector3 old = position;
         position = value;
         ZDOMan.instance.Moved(this, old);
-        ZDOMan.instance.Changed(this);
-    }
-
-    public void SetOwner(long value) {
-        owner = value;
         ZDOMan.instance.Changed(this);
     }
 

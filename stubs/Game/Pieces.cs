@@ -29,7 +29,6 @@ public class Game : MonoBehaviour {
     public static int m_worldLevel;
     public float m_worldLevelMineHPMultiplier = 0.5f;
     public PlayerProfile m_playerProfile;
-    public Vector3 m_spawnPoint;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -46,7 +45,7 @@ public class Game : MonoBehaviour {
     private void Update() {
         var net = ZNet.instance;
         if (m_playerProfile == null || Player.m_localPlayer || !net || net.IsServer() || net.GetWorld() == null) return;
-        var zdo = ZDOMan.instance.CreateNewZDO(m_spawnPoint, "Player".GetStableHashCode());
+        var zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
         var player = ZNetScene.instance.CreateObject(zdo).GetComponent<Player>();
         foreach (var item in new[] { "Wood", "Stone", "Coins" }) player.GetInventory().AddItem(item);
         Player.m_localPlayer = player;
