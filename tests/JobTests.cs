@@ -209,6 +209,9 @@ public class JobTests {
         session.Alice.Send("ports open");
         session.Alice.WaitFor(line => line.Contains("AIO Port Map has 1 eligible destinations"));
         session.Alice.Poll("map", line => line.StartsWith("map Large center (602, 0, 598)"));
+        // The picker's entry and AIO's preview pin share a spot and an icon; port pins are never grouped.
+        var pins = session.Alice.MapUntil(listing => Count(listing, "\"Eastport\" (602, 0, 598) checked=False icon=anchor") == 2);
+        Assert.DoesNotContain(pins, pin => pin.EndsWith(" hidden"));
         session.Alice.Send("pin 602 598 Icon0 Landing");
         Assert.DoesNotContain(session.Alice.Map(), pin => pin.Contains("Landing"));
         session.Alice.Send("check 602 598");
