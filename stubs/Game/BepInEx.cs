@@ -40,12 +40,8 @@ namespace BepInEx {
     public class BepInDependency : Attribute {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, string MinimumVersion) : this(DependencyGUID) { }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) {
-            this.DependencyGUID = DependencyGUID;
-        }
-
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID, string MinimumVersion) { }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     /// <summary>
@@ -119,25 +115,16 @@ namespace BepInEx.Configuration {
     }
 
     public class ConfigEntry<T> : ConfigEntryBase {
-        private readonly ConfigFile file;
         private T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
+        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description)
             : base(section, key, description) {
-            this.file = file;
             DefaultValue = defaultValue;
             value = Clamp(defaultValue);
         }
 
         public T DefaultValue { get; }
-
-        public T Value {
-            get { return value; }
-            set {
-                this.value = Clamp(value);
-                file.Save();
-            }
-        }
+        public T Value { get { return value; } }
 
         private T Clamp(T candidate) {
             return Description.AcceptableValues == null ? candidate : (T)Description.AcceptableValues.Clamp(candidate);
@@ -181,14 +168,14 @@ namespace BepInEx.Configuration {
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription) {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
             entries.Add(entry);
             if (stored.TryGetValue((section, key), out string text)) entry.Load(text);
             else Save();
             return entry;
         }
 
-        internal void Save() {
+        private void Save() {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             var lines = new List<string>();
             // Stored values that no plug-in has bound yet are kept as they are.

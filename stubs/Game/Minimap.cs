@@ -10,9 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 namespace Splatform {
-    public struct PlatformUserID {
-        public string m_userID;
-    }
+    public struct PlatformUserID { }
 }
 
 public static class ZInput {

@@ -159,14 +159,15 @@ public class TombStone : MonoBehaviour {
 }
 
 public class Location : MonoBehaviour {
-    public static readonly List<Location> s_allLocations = new List<Location>();
     public string m_discoverLabel = "";
     public float m_exteriorRadius = 20f;
     public bool m_hasInterior;
 
+    /// <summary>
+    /// Nothing of the game's own set-up is needed here; mods hook it to learn of each location.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { s_allLocations.Add(this); }
-    private void OnDestroy() { s_allLocations.Remove(this); }
+    private void Awake() { }
 }
 
 public class Teleport : MonoBehaviour {
