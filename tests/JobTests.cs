@@ -133,16 +133,12 @@ public class JobTests {
 
     [Fact]
     public void LegacyOreIsCheckedByPositionAndTurnedOffWhenAbsent() {
-        int port = Peer.FreePort();
-        string data = Peer.NewDataFolder(), saved = Path.Combine(data, "alice", "talmevik");
-        Directory.CreateDirectory(saved);
-        File.WriteAllText(Path.Combine(saved, "Alice.discoveries"), "old\t0\t0\t50\t0\t50\t4242\t99\tCopper deposit\n");
-        using var server = Peer.Server(data, port);
-        using var alice = Peer.Client("Alice", Path.Combine(data, "alice"), port);
+        using var session = new Session(bob: false, files: new[] { ("alice/talmevik/Alice.discoveries", "old\t0\t0\t50\t0\t50\t4242\t99\tCopper deposit\n") });
+        var alice = session.Alice;
         alice.MapShows("\"Copper deposit\" (50, 0, 50)");
         alice.Send("goto 50 45");
         alice.MapLacks("(50, 0, 50)");
-        Assert.Contains("old\t0\t1\t", File.ReadAllText(Path.Combine(saved, "Alice.discoveries")));
+        Assert.Contains("old\t0\t1\t", File.ReadAllText(Path.Combine(session.Data, "alice/talmevik/Alice.discoveries")));
     }
 
     [Fact]
@@ -173,17 +169,11 @@ public class JobTests {
 
     [Fact]
     public void LiveMarkersStayUnsharedWhenTheServerSaysSo() {
-        int port = Peer.FreePort();
-        string data = Peer.NewDataFolder();
-        Directory.CreateDirectory(Path.Combine(data, "config"));
-        File.WriteAllText(Path.Combine(data, "config", "dalvino.valheim.pelranix.cfg"), "[Live markers]\nShareShipsCartsAndPortals = false\n");
-        using var server = Peer.Server(data, port);
-        using var alice = Peer.Client("Alice", Path.Combine(data, "alice"), port);
-        using var bob = Peer.Client("Bob", Path.Combine(data, "bob"), port);
-        alice.Send("goto 0 190");
-        alice.Send("wait 2");
-        alice.Send("goto 100 100");
-        var pins = bob.MapShows("Copper deposit");
+        using var session = new Session(files: new[] { ("server/config/dalvino.valheim.pelranix.cfg", "[Live markers]\nShareShipsCartsAndPortals = false\n") });
+        session.Alice.Send("goto 0 190");
+        session.Alice.Send("wait 2");
+        session.Alice.Send("goto 100 100");
+        var pins = session.Bob.MapShows("Copper deposit");
         Assert.DoesNotContain(pins, pin => pin.Contains("Karve"));
     }
 
@@ -280,13 +270,11 @@ public class JobTests {
 
     [Fact]
     public void DiscoveryKeepsToOreAndPlacesAndNamesTokensReadably() {
-        int port = Peer.FreePort();
-        string data = Peer.NewDataFolder(), saved = Path.Combine(data, "alice", "talmevik");
-        Directory.CreateDirectory(saved);
-        File.WriteAllText(Path.Combine(saved, "Alice.discoveries"), "4242:5\t0\t0\t150\t0\t-100\t4242\t5\tBarrel\n");
-        File.WriteAllText(Path.Combine(saved, "Alice.hidden"), "4242:7\n");
-        using var server = Peer.Server(data, port);
-        using var alice = Peer.Client("Alice", Path.Combine(data, "alice"), port);
+        // An old false discovery of the barrel, and the ship hidden before.
+        using var session = new Session(bob: false, files: new[] {
+            ("alice/talmevik/Alice.discoveries", "4242:5\t0\t0\t150\t0\t-100\t4242\t5\tBarrel\n"), ("alice/talmevik/Alice.hidden", "4242:7\n")
+        });
+        var alice = session.Alice;
         alice.Send("goto 150 -95");
         alice.Send("wait 2");
         alice.Send("goto -300 90");
@@ -295,7 +283,7 @@ public class JobTests {
         var pins = alice.MapShows("\"Karve\"");
         Assert.DoesNotContain(pins, pin => pin.Contains("(150, 0, -100)") || pin.Contains("(156, 0, -104)"));
         Assert.Single(alice.Lines, line => line.Contains("SNO|"));
-        Assert.DoesNotContain("4242:5", File.ReadAllText(Path.Combine(saved, "Alice.discoveries")));
+        Assert.DoesNotContain("4242:5", File.ReadAllText(Path.Combine(session.Data, "alice/talmevik/Alice.discoveries")));
     }
 
     [Fact]

@@ -142,7 +142,8 @@ sealed class Peer : IDisposable {
 }
 
 /// <summary>
-/// A server and two clients, Alice and Bob, on a free port and fresh data folders.
+/// A server and two clients, Alice and Bob, on a free port and fresh data folders (server/, alice/
+/// and bob/ in Data), the given files written there first.
 /// </summary>
 sealed class Session : IDisposable {
     internal readonly int Port = Peer.FreePort();
@@ -150,7 +151,11 @@ sealed class Session : IDisposable {
     internal readonly Peer Server;
     internal readonly Peer Alice, Bob;
 
-    internal Session(string aliceMods = null, string bobMods = null, bool bob = true, string serverMods = null) {
+    internal Session(string aliceMods = null, string bobMods = null, bool bob = true, string serverMods = null, (string Path, string Text)[] files = null) {
+        foreach (var file in files ?? new (string, string)[0]) {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Data, file.Path)));
+            File.WriteAllText(Path.Combine(Data, file.Path), file.Text);
+        }
         Server = Peer.Server(ServerData, Port, serverMods);
         Alice = Peer.Client("Alice", Path.Combine(Data, "alice"), Port, aliceMods);
         if (bob) Bob = Peer.Client("Bob", Path.Combine(Data, "bob"), Port, bobMods);
