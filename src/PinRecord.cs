@@ -118,8 +118,9 @@ namespace PelraNix {
             return string.Format(CultureInfo.InvariantCulture, "o:{0:x8}:{1:R}:{2:R}:{3:R}", prefab, x == 0f ? 0f : x, y == 0f ? 0f : y, z == 0f ? 0f : z);
         }
         internal static string DungeonKey(float x, float z) {
-            // Math.Round rounds halves to even, so 2.5 gives "d:2" and 3.5 gives "d:4".
-            return "d:" + Math.Round(x).ToString(CultureInfo.InvariantCulture) + ":" + Math.Round(z).ToString(CultureInfo.InvariantCulture);
+            // Math.Round rounds halves to even, so 2.5 gives "d:2" and 3.5 gives "d:4". Adding 0 turns
+            // the -0 that -0.3 rounds to into 0, so both sides of 0 share "d:0".
+            return "d:" + (Math.Round(x) + 0d).ToString(CultureInfo.InvariantCulture) + ":" + (Math.Round(z) + 0d).ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>

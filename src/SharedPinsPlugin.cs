@@ -401,7 +401,9 @@ namespace PelraNix
             // Once the server answers, a Desired edit equal to what was sent is finished. A newer
             // edit made while the request was in flight stays in Desired and goes out on the next
             // tick. A Reject always discards the local edit, because the record just stored is the
-            // server's current one.
+            // server's current one. A refused removal drops the removed pin, so TickClient shows the
+            // record again.
+            if(rejected&&view.Removing){RemoveView(pin.Id);return;}
             if(rejected||view.Desired==null||view.InFlight==null||view.InFlight.SameDisplay(view.Desired)) view.Desired=null;
             view.Sending=view.Removing=false;view.InFlight=null;
         }

@@ -104,6 +104,22 @@ public class JobTests {
         session.Bob.MapShows("\"Stash\" (10, 0, 10) checked=True");
         session.Alice.Send("remove 10 10");
         session.Bob.MapLacks("Stash");
+        // Bob removes a pin that Alice ticked a moment before: his stale removal is refused and the pin comes back.
+        // The paused server takes the two in whichever order its connections deliver them, and a removal that
+        // lands first wins, so then the case is tried again at a new spot.
+        bool back = false;
+        for (int x = 20; !back && x < 50; x += 10) {
+            session.Alice.Send($"pin {x} 20 Icon1 Cache{x}");
+            session.Bob.MapShows($"Cache{x}");
+            session.Server.Pause(true);
+            session.Alice.Send($"check {x} 20");
+            session.Bob.Send($"remove {x} 20");
+            System.Threading.Thread.Sleep(1000);
+            session.Server.Pause(false);
+            Peer.WaitUntil(() => (back = session.Bob.Map().Any(pin => pin.Contains($"\"Cache{x}\" ({x}, 0, 20) checked=True")))
+                || !session.Alice.Map().Any(pin => pin.Contains($"Cache{x}")));
+        }
+        Assert.True(back);
         session.Alice.Send("pin 300 300 Boss Eikthyr");
         session.Bob.MapShows("Eikthyr");
         session.Bob.Send("pin 300 300 Boss Eikthyr");

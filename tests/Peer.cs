@@ -62,6 +62,11 @@ sealed class Peer : IDisposable {
     internal void Send(string command) { process.StandardInput.WriteLine(command); }
 
     /// <summary>
+    /// Stops or resumes the process, so what peers send meanwhile arrives at once, in join order.
+    /// </summary>
+    internal void Pause(bool paused) { Process.Start("kill", (paused ? "-STOP " : "-CONT ") + process.Id).WaitForExit(); }
+
+    /// <summary>
     /// Waits for a line printed from now on that matches.
     /// </summary>
     internal string WaitFor(Func<string, bool> match, int seconds = 20) {

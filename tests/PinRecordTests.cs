@@ -77,6 +77,7 @@ public class PinRecordTests {
     public void KeysFollowKindAndPosition() {
         Assert.Equal("d:2:4", PinRecord.DungeonKey(2.5f, 3.5f));
         Assert.Equal("d:-2:1", PinRecord.DungeonKey(-2.5f, 0.51f));
+        Assert.Equal("d:0:-3", PinRecord.DungeonKey(-0.3f, -3f));
         Assert.Equal("d:2:4", Make.Dungeon(2.5f, 3.5f, "", "").CanonicalId);
         Assert.Equal("o:0000001a:1.5:0:-2", PinRecord.OreKey(26, 1.5f, -0f, -2f));
         Assert.Equal("o:000000ff:0:0.1:0", PinRecord.OreKey(255, -0f, 0.1f, -0f));
