@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace PelraNix.Tests;
@@ -114,7 +115,7 @@ public class JobTests {
             session.Server.Pause(true);
             session.Alice.Send($"check {x} 20");
             session.Bob.Send($"remove {x} 20");
-            System.Threading.Thread.Sleep(1000);
+            Thread.Sleep(1000);
             session.Server.Pause(false);
             Peer.WaitUntil(() => (back = session.Bob.Map().Any(pin => pin.Contains($"\"Cache{x}\" ({x}, 0, 20) checked=True")))
                 || !session.Alice.Map().Any(pin => pin.Contains($"Cache{x}")));

@@ -62,7 +62,7 @@ sealed class Peer : IDisposable {
     internal void Send(string command) { process.StandardInput.WriteLine(command); }
 
     /// <summary>
-    /// Stops or resumes the process, so what peers send meanwhile arrives at once, in join order.
+    /// Stops or resumes the process, so what peers send meanwhile is taken together when it resumes.
     /// </summary>
     internal void Pause(bool paused) { Process.Start("kill", (paused ? "-STOP " : "-CONT ") + process.Id).WaitForExit(); }
 
