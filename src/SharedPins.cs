@@ -1,17 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Linq;
-using System.Linq.Expressions;
 using System.Reflection;
-using System.Reflection.Emit;
-using System.Text;
-using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using HarmonyLib;
-using PelraNix;
 using UnityEngine;
 
 namespace PelraNix;

@@ -30,7 +30,6 @@ namespace PelraNix
         /// </summary>
         private static readonly int GraveMarkerId = StringExtensionMethods.GetStableHashCode("talmevik_shared_grave_marker_id");
         private static readonly int GraveMarkerPosition = StringExtensionMethods.GetStableHashCode("talmevik_shared_grave_marker_position");
-        private const string Aio = "More_World_Locations_AIO.";
         private const float PortMatchRadius = 64f;
         private readonly Dictionary<string, Minimap.PinData> knownPortMarkers = new(); private readonly HashSet<Minimap.PinData> addedPortMarkers = new(), pickerPortMarkers = new();
         private readonly Dictionary<string, (Component, Minimap.PinData, PinRecord)> artisanWater = new();
