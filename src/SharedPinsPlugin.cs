@@ -604,11 +604,11 @@ namespace PelraNix
             if(ui.WantsDungeons) ScanDungeonEntrances(playerPosition,now);
             foreach(DictionaryEntry item in ui.Known) {
                 var entry=item.Value;var position=ui.EntryPos(entry);if(Utils.DistanceXZ(playerPosition,position)>120f)continue;
-                var @record=new PinRecord{Name=ui.EntryName(entry)};SetPosition(@record,position);
-                if(ui.EntryDungeon(entry)) {if(!ui.EntryOff(entry)){@record.Kind=PinKind.Dungeon;@record.Id=@record.CanonicalId;if(!clientRecords.ContainsKey(@record.Id))Report(@record,now);}continue;}
-                @record.Kind=PinKind.Ore;SetObject(@record,ui.EntryZdo(entry));var rock=ui.Rocks[ui.EntryId(entry)] as Component;
-                var exact=ReadNativeOre(@record,rock);
-                if(exact==null){ReportLegacyOre(@record,playerPosition,now);continue;}
+                var record=new PinRecord{Name=ui.EntryName(entry)};SetPosition(record,position);
+                if(ui.EntryDungeon(entry)) {if(!ui.EntryOff(entry)){record.Kind=PinKind.Dungeon;record.Id=record.CanonicalId;if(!clientRecords.ContainsKey(record.Id))Report(record,now);}continue;}
+                record.Kind=PinKind.Ore;SetObject(record,ui.EntryZdo(entry));var rock=ui.Rocks[ui.EntryId(entry)] as Component;
+                var exact=ReadNativeOre(record,rock);
+                if(exact==null){ReportLegacyOre(record,playerPosition,now);continue;}
                 exact.Percent=ui.ReadPercent(rock);
                 // Ore percent only goes down. An exact discovery is reported when it is not shared
                 // yet, when the shared one is marked missing, or when the local reading is lower.
@@ -692,7 +692,7 @@ namespace PelraNix
             // localization, the raw check alone decides.
             return DungeonNames.SpecificLabel(Localization.instance.Localize(raw))==null?null:raw;
         }
-        private static void SetObject(PinRecord @record,ZDOID id) {@record.ObjectUser=id.UserID;@record.ObjectId=id.ID;@record.Id=@record.CanonicalId;}
+        private static void SetObject(PinRecord record,ZDOID id) {record.ObjectUser=id.UserID;record.ObjectId=id.ID;record.Id=record.CanonicalId;}
         private void Report(PinRecord record,float now) {
             if(!record.IsValid())return;
             // The same id with the same percent is not resent within 8 s; a changed percent goes
@@ -713,7 +713,7 @@ namespace PelraNix
             }
             ScanArtisan(now);
         }
-        private void MakePin(Minimap map,View view,PinRecord @record) {
+        private void MakePin(Minimap map,View view,PinRecord record) {
             var type=ui.TypeFor(record);ui.Extend(map,type);
             // The counter lets PinAdded and BeforeRemovePin skip this plugin's own changes. The
             // finally block keeps it balanced when AddPin throws.
@@ -721,7 +721,7 @@ namespace PelraNix
             try{view.Pin=map.AddPin(TalmeVikBindings.Position(record),type,Label(record),record.Kind==PinKind.Manual,record.Checked,0L,default(Splatform.PlatformUserID));ownedPins[view.Pin]=record.Id;}
             finally{internalMapChange--;}ApplyPin(map,view,record);
         }
-        private void ApplyPin(Minimap map,View view,PinRecord @record) {
+        private void ApplyPin(Minimap map,View view,PinRecord record) {
             // The sprite is replaced only when a shown field changed, so unchanged pins keep their
             // icon.
             var pin=view.Pin;bool iconChanged=view.Displayed==null||view.Displayed.Name!=record.Name||view.Displayed.Icon!=record.Icon||view.Displayed.Color!=record.Color||view.Displayed.Percent!=record.Percent||view.Displayed.Checked!=record.Checked;
@@ -739,7 +739,7 @@ namespace PelraNix
             if(iconChanged){var sprite=GetSprite(record,type);if(sprite)pin.m_icon=sprite;}
             view.Displayed=record;ui.Refresh(map,pin,iconChanged);
         }
-        private Sprite GetSprite(PinRecord @record,Minimap.PinType type) {
+        private Sprite GetSprite(PinRecord record,Minimap.PinType type) {
             switch(record.Kind) {
             case PinKind.Ore:return ui.Sprite("ore");
             case PinKind.Dungeon:return ui.Sprite("dungeon");
@@ -757,7 +757,7 @@ namespace PelraNix
             }
         }
         private static string Label(PinRecord pin) { return pin.Kind==PinKind.Ore&&pin.Percent>=0?pin.Name+" "+pin.Percent+"%":pin.Name; }
-        private void ForgetManualStyle(PinRecord @record) {long key=TalmeVikBindings.PositionKey(TalmeVikBindings.Position(@record));if(manualStyle.TryGetValue(key,out var current)&&current.Id==@record.Id)manualStyle.Remove(key);}
+        private void ForgetManualStyle(PinRecord record) {long key=TalmeVikBindings.PositionKey(TalmeVikBindings.Position(record));if(manualStyle.TryGetValue(key,out var current)&&current.Id==record.Id)manualStyle.Remove(key);}
         private void RemoveView(string id) {
             if(!views.TryGetValue(id,out var view))return;views.Remove(id);
             if(view.Displayed!=null&&view.Displayed.Kind==PinKind.Manual)ForgetManualStyle(view.Displayed);
@@ -949,18 +949,18 @@ namespace PelraNix
         /// </summary>
         private static bool BeforeSetStyle(){return Instance?.activeDialog==null;}
         private static bool BeforeRemoveStyle(Vector3 __1){return !TryStyle(__1,out _);}
-        private static bool TryStyle(Vector3 position,out PinRecord @record){var self=Instance;@record=null;return self!=null&&self.manualStyle.TryGetValue(TalmeVikBindings.PositionKey(position),out @record);}
+        private static bool TryStyle(Vector3 position,out PinRecord record){var self=Instance;record=null;return self!=null&&self.manualStyle.TryGetValue(TalmeVikBindings.PositionKey(position),out record);}
         /// <summary>
         /// TalmeVik looks styles up by position, so shared manual pins answer from manualStyle. An
         /// icon missing from CustomIcons reads as index 0.
         /// </summary>
-        private static void CustomStyle(Vector3 __0,ref int __result){if(TryStyle(__0,out var @record))__result=Math.Max(0,Array.IndexOf(TalmeVikBindings.CustomIcons,@record.Icon));}
-        private static void ColorStyle(Vector3 __0,ref int __result){if(TryStyle(__0,out var @record))__result=@record.Color;}
-        private static void MarkedStyle(Vector3 __0,ref bool __result){if(TryStyle(__0,out var @record))__result=@record.Compass;}
+        private static void CustomStyle(Vector3 __0,ref int __result){if(TryStyle(__0,out var record))__result=Math.Max(0,Array.IndexOf(TalmeVikBindings.CustomIcons,record.Icon));}
+        private static void ColorStyle(Vector3 __0,ref int __result){if(TryStyle(__0,out var record))__result=record.Color;}
+        private static void MarkedStyle(Vector3 __0,ref bool __result){if(TryStyle(__0,out var record))__result=record.Compass;}
         /// <summary>
         /// Hidden is always the inverse of the compass flag.
         /// </summary>
-        private static void HiddenStyle(Vector3 __0,ref bool __result){if(TryStyle(__0,out var @record))__result=!@record.Compass;}
+        private static void HiddenStyle(Vector3 __0,ref bool __result){if(TryStyle(__0,out var record))__result=!record.Compass;}
         private static void BeginOreRefresh() {
             var self=Instance;if(self==null)return;self.oreRefresh++;try{self.RemoveFalseOreDiscoveries();}catch(Exception ex){self.LogFailure("Cleaning false ore discoveries",ex);}
         }
