@@ -132,10 +132,10 @@ namespace PelraNix
             // A separate Harmony id lets a failed binding remove only these patches.
             portHarmony = new Harmony("dalvino.valheim.pelranix.mwl");
             try {
-                var info=TalmeVikBindings.RequireType("More_World_Locations_AIO.Port+PortInfo"); var entry=map.GetNestedType("PortEntry",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static); var anchor=TalmeVikBindings.RequireType("More_World_Locations_AIO.Traders.MinimapTraderIcons"); var portUI=TalmeVikBindings.RequireType("More_World_Locations_AIO.PortUI");
+                var info=TalmeVikBindings.RequireType("More_World_Locations_AIO.Port+PortInfo"); var entry=map.GetNestedType("PortEntry",TalmeVikBindings.Members); var anchor=TalmeVikBindings.RequireType("More_World_Locations_AIO.Traders.MinimapTraderIcons"); var portUI=TalmeVikBindings.RequireType("More_World_Locations_AIO.PortUI");
                 portType=TalmeVikBindings.Field(map,"s_pinType"); portEntries=TalmeVikBindings.Field(map,"s_entries"); portEntryPin=TalmeVikBindings.Field(entry,"Pin"); portEntryInfo=TalmeVikBindings.Field(entry,"Info"); portInfoPosition=TalmeVikBindings.Field(info,"position"); var port=TalmeVikBindings.Field(info,"portID"); var vars=TalmeVikBindings.RequireType("More_World_Locations_AIO.Port+PortVars"); portNameKey=(int)TalmeVikBindings.Field(vars,"Name").GetValue(null); portGuidKey=(int)TalmeVikBindings.Field(vars,"GUID").GetValue(null); portNativeAnchor=TalmeVikBindings.Field(anchor,"achorSprite"); portPreview=TalmeVikBindings.Field(portUI,"m_tempPin");
-                portsOpen=TalmeVikBindings.Method(map,"get_IsOpen"); portClick=TalmeVikBindings.Method(map.GetNestedType("LeftClickTeleports",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static),"Prefix"); portNear=TalmeVikBindings.Method(map,"EntryNear"); getPorts=TalmeVikBindings.Method(TalmeVikBindings.RequireType("More_World_Locations_AIO.ShipmentManager"),"GetPorts"); isKnownPort=TalmeVikBindings.Method(TalmeVikBindings.RequireType("More_World_Locations_AIO.KnownPorts"),"IsKnownPort"); portIdConstructor=port.FieldType.GetConstructor(new[]{typeof(string),typeof(string)})??throw new MissingMethodException(port.FieldType.FullName,".ctor(string, string)");
-                talmevikPinViews=TalmeVikBindings.Field(ui.Pins,"Uis"); talmevikPinIcon=TalmeVikBindings.Field(ui.Pins.GetNestedType("PinUi",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static),"Icon"); dungeonTypeForPorts=TalmeVikBindings.Field(ui.Pins,"Dungeon");
+                portsOpen=TalmeVikBindings.Method(map,"get_IsOpen"); portClick=TalmeVikBindings.Method(map.GetNestedType("LeftClickTeleports",TalmeVikBindings.Members),"Prefix"); portNear=TalmeVikBindings.Method(map,"EntryNear"); getPorts=TalmeVikBindings.Method(TalmeVikBindings.RequireType("More_World_Locations_AIO.ShipmentManager"),"GetPorts"); isKnownPort=TalmeVikBindings.Method(TalmeVikBindings.RequireType("More_World_Locations_AIO.KnownPorts"),"IsKnownPort"); portIdConstructor=port.FieldType.GetConstructor(new[]{typeof(string),typeof(string)})??throw new MissingMethodException(port.FieldType.FullName,".ctor(string, string)");
+                talmevikPinViews=TalmeVikBindings.Field(ui.Pins,"Uis"); talmevikPinIcon=TalmeVikBindings.Field(ui.Pins.GetNestedType("PinUi",TalmeVikBindings.Members),"Icon"); dungeonTypeForPorts=TalmeVikBindings.Field(ui.Pins,"Dungeon");
                 mapLocationPins=TalmeVikBindings.Field(typeof(Minimap),"m_locationPins"); mapMode=TalmeVikBindings.Field(typeof(Minimap),"m_mode"); mapVisibility=TalmeVikBindings.Field(typeof(Minimap),"m_visibleIconTypes");
                 // AIO rewrites every visible map pin during UpdatePins. Observe after that owner,
                 // stylize after its native-anchor pass, and let its prefixes select their own pin.
@@ -297,7 +297,7 @@ namespace PelraNix
                 artisanShipId=TalmeVikBindings.Field(tracker,"_trackedShipId");
                 artisanNavigationSprite=TalmeVikBindings.Method(tracker,"GetPinSprite");
                 artisanSprites=TalmeVikBindings.Field(water,"PinSprites");
-                var component=water.GetNestedType("WaterContainerPinComponent",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static)?? throw new TypeLoadException("WaterContainerPinComponent");
+                var component=water.GetNestedType("WaterContainerPinComponent",TalmeVikBindings.Members)?? throw new TypeLoadException("WaterContainerPinComponent");
                 artisanWaterPin=TalmeVikBindings.Field(component,"Pin"); artisanWaterIcon=TalmeVikBindings.Field(component,"PinSprite");
                 Hook(component,"TryCreatePin",postfix:nameof(ArtisanWaterCreated));
                 Logger.LogInfo("Artisan Mastery marker integration resolved.");
@@ -480,7 +480,7 @@ namespace PelraNix
                 oreIndexDirty=false;
             }
             // The ±2 m box spans one zone, or up to 2×2 zones at zone borders.
-            Vector3 position=TalmeVikBindings.Position(native);var extent=new Vector3(2,0,2);
+            Vector3 position=TalmeVikBindings.Position(native);var extent=new Vector3(PinRecord.LegacyOreRadius,0,PinRecord.LegacyOreRadius);
             var min=ZoneSystem.GetZone(position-extent);var max=ZoneSystem.GetZone(position+extent);
             PinRecord match=null;int count=0;bool ambiguous=false;
             for(int x=min.x;x<=max.x;x++)for(int z=min.y;z<=max.y;z++)if(sharedOreByZone.TryGetValue(new Vector2s((short)x,(short)z),out var zonePins))
@@ -643,7 +643,7 @@ namespace PelraNix
                 int currentPriority=current==null?0:DungeonNames.Priority(current.Icon,current.Name);
                 // A record already at priority 3 is never replaced, and a new label must rank
                 // strictly higher than the current one.
-                if(currentPriority==3) continue;
+                if(currentPriority==DungeonNames.EntrancePriority) continue;
                 var record=new PinRecord{Id=id,Kind=PinKind.Dungeon};SetPosition(record,position);
                 if(TryDungeonLabel(location,out string label,out string source)) {
                     if(DungeonNames.Priority(source,label)<=currentPriority) continue;
@@ -676,10 +676,10 @@ namespace PelraNix
                 string detail=UsefulDungeonLabel(teleport.m_enterText);if(detail==null)continue;
                 bestDistance=distance;label=detail;
             }
-            if(label!=null){source="dungeon:entrance";return true;}
+            if(label!=null){source=DungeonNames.EntranceText;return true;}
             label=UsefulDungeonLabel(location.m_discoverLabel);
             if(label==null&&DungeonNames.IsDockLabel(location.m_discoverLabel)) label=DungeonNames.DiscoveryPingName(location.m_discoverLabel,null);
-            if(label!=null){source="dungeon:discovery";return true;}
+            if(label!=null){source=DungeonNames.DiscoveryLabel;return true;}
             for(Transform transform=location.transform; transform; transform=transform.parent) {
                 label=DungeonNames.ForPrefab(transform.name);
                 if(label!=null){source=transform.name;return true;}
@@ -1058,7 +1058,7 @@ namespace PelraNix
             if(zdo!=null) {PublishOre(ReadWorldOre(pin,zdo));return;}
             // An exact pin whose object is gone becomes a missing record at 0% with no object id,
             // so it is skipped from then on.
-            var missing=pin.Copy();missing.Icon="ore:missing";missing.Percent=0;missing.ObjectUser=0;missing.ObjectId=0;
+            var missing=pin.Copy();missing.Icon=PinRecord.MissingOreIcon;missing.Percent=0;missing.ObjectUser=0;missing.ObjectId=0;
             PublishOre(missing,true);
         }
         private PinRecord ReadWorldOre(PinRecord source,ZDO zdo) {
@@ -1091,7 +1091,7 @@ namespace PelraNix
         private bool TryFindOreAt(PinRecord pin,List<ZDO>[] sectors,out ZDO match) {
             match=null;
             if(sectors==null || !currentNet || ZNet.m_loadError || !ZoneSystem.instance || !ZNetScene.instance) return false;
-            var position=TalmeVikBindings.Position(pin);var extent=new Vector3(2f,0f,2f);
+            var position=TalmeVikBindings.Position(pin);var extent=new Vector3(PinRecord.LegacyOreRadius,0f,PinRecord.LegacyOreRadius);
             if(!ui.IsZoneGenerated(ZoneSystem.instance,position))return false;
             var first=ZoneSystem.GetZone(position-extent);var last=ZoneSystem.GetZone(position+extent);
             int strongest=0;bool ambiguous=false;
@@ -1350,7 +1350,7 @@ namespace PelraNix
                         // The header holds version 1 or 2 and this world's uid. Files over 16 MiB
                         // are refused.
                         int version=reader.ReadInt32();if(reader.BaseStream.Length>16777216L||(version!=1&&version!=FileVersion)||reader.ReadInt64()!=worldId)throw new InvalidDataException("Shared pin file has an invalid header.");
-                        int count=reader.ReadInt32();if(count<0||count>10000)throw new InvalidDataException("Shared pin file has an invalid record count.");
+                        int count=reader.ReadInt32();if(count<0||count>PinStore.Capacity)throw new InvalidDataException("Shared pin file has an invalid record count.");
                         // Version 1 records are read in the older layout.
                         for(int i=0;i<count;i++){var pin=PinRecord.Read(reader,version>=2);store.Pins.Add(pin.Id,pin);}
                         if(reader.BaseStream.Position!=reader.BaseStream.Length)throw new InvalidDataException("Shared pin file has unexpected trailing data.");
