@@ -172,9 +172,9 @@ namespace PelraNix {
 
         internal static bool TryReadRockHealth(string encoded, float areaMaximum, out int health, out int maximum) {
             health = maximum = 0;
-            double total, total_maximum;
-            return TryReadRockAreas(encoded, areaMaximum, out total, out total_maximum) &&
-                   TryGetDisplayHealth(total, total_maximum, out health, out maximum);
+            double total, totalMaximum;
+            return TryReadRockAreas(encoded, areaMaximum, out total, out totalMaximum) &&
+                   TryGetDisplayHealth(total, totalMaximum, out health, out maximum);
         }
 
         /// <summary>

@@ -133,7 +133,7 @@ namespace PelraNix {
             if (Name.Length > 200 || Id.Length > 90 || Icon.Length > 80 || Math.Abs(X) > 50000 || Math.Abs(Y) > 50000 || Math.Abs(Z) > 50000 ||
                 float.IsNaN(X) || float.IsNaN(Y) || float.IsNaN(Z) || Color < 0 || Color > 7 || Percent < -1 || Percent > 100 ||
                 (byte)Kind > (byte)PinKind.ArtisanCrate || Revision < 0 || (OrePrefab != 0 && Kind != PinKind.Ore)) return false;
-            if (Kind == PinKind.Manual) { Guid unusedOwner; return Guid.TryParseExact(Id, "N", out unusedOwner) && Percent == -1; }
+            if (Kind == PinKind.Manual) return Guid.TryParseExact(Id, "N", out _) && Percent == -1;
             return Id == CanonicalId && (Kind == PinKind.Dungeon || OrePrefab != 0 || (ObjectId != 0 && ObjectUser != 0));
         }
 

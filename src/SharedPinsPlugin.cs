@@ -32,7 +32,7 @@ namespace PelraNix
         private static readonly int GraveMarkerPosition = StringExtensionMethods.GetStableHashCode("talmevik_shared_grave_marker_position");
         private const float PortMatchRadius = 64f;
         private readonly Dictionary<string, Minimap.PinData> knownPortMarkers = new(); private readonly HashSet<Minimap.PinData> addedPortMarkers = new(), pickerPortMarkers = new();
-        private readonly Dictionary<string, (Component, Minimap.PinData, PinRecord)> artisanWater = new();
+        private readonly Dictionary<string, (Component Container, Minimap.PinData Pin, PinRecord Record)> artisanWater = new();
         private readonly List<ZDO> galleons = new();
         private HarmonyLib.Harmony portHarmony; private FieldInfo portType, portEntries, portEntryPin, portEntryInfo, portInfoPosition, portNativeAnchor, portPreview, talmevikPinViews, talmevikPinIcon, mapLocationPins, mapMode, mapVisibility, dungeonTypeForPorts;
         private MethodInfo portsOpen, portClick, portNear, getPorts, isKnownPort; private ConstructorInfo portIdConstructor; private int portNameKey, portGuidKey; private Minimap portMinimap; private Player portPlayer;
@@ -319,8 +319,8 @@ namespace PelraNix
             foreach(var entry in artisanWater.ToArray()) {
                 // Entries are dropped when their component is destroyed or its native pin was
                 // replaced.
-                if(entry.Value.Item1==null || artisanWaterPin.GetValue(entry.Value.Item1)!=entry.Value.Item2) artisanWater.Remove(entry.Key);
-                else { nativeLive[entry.Key]=entry.Value.Item2; if(!clientRecords.ContainsKey(entry.Key)) Report(entry.Value.Item3,now); }
+                if(entry.Value.Container==null || artisanWaterPin.GetValue(entry.Value.Container)!=entry.Value.Pin) artisanWater.Remove(entry.Key);
+                else { nativeLive[entry.Key]=entry.Value.Pin; if(!clientRecords.ContainsKey(entry.Key)) Report(entry.Value.Record,now); }
             }
             var navigation=artisanNativeNavigation?.GetValue(null) as Minimap.PinData;
             if(navigation!=null) {
@@ -482,12 +482,12 @@ namespace PelraNix
             // The ±2 m box spans one zone, or up to 2×2 zones at zone borders.
             Vector3 position=TalmeVikBindings.Position(native);var extent=new Vector3(PinRecord.LegacyOreRadius,0,PinRecord.LegacyOreRadius);
             var min=ZoneSystem.GetZone(position-extent);var max=ZoneSystem.GetZone(position+extent);
-            PinRecord match=null;int count=0;bool ambiguous=false;
+            PinRecord match=null;int bestRank=0;bool ambiguous=false;
             for(int x=min.x;x<=max.x;x++)for(int z=min.y;z<=max.y;z++)if(sharedOreByZone.TryGetValue(new Vector2s((short)x,(short)z),out var zonePins))
                 foreach(var pin in zonePins) {
                     if(native.DistanceSquared(pin.X,pin.Y,pin.Z)>4f) continue;
                     int rank=native.LegacyOreMatchRank(pin.X,pin.Y,pin.Z,pin.Name);
-                    PinRecord.ConsiderOreMatch(pin,rank,ref match,ref count,ref ambiguous);
+                    PinRecord.ConsiderOreMatch(pin,rank,ref match,ref bestRank,ref ambiguous);
                 }
             // An ambiguous match counts as not covered, so the native marker stays.
             return match!=null&&!ambiguous;
