@@ -56,8 +56,7 @@ namespace PelraNix {
 
         internal static bool IsDockLabel(string label) {
             if (string.IsNullOrWhiteSpace(label)) return false;
-            string trimmed = label.Trim();
-            string value = trimmed.Replace('_', ' ').ToLowerInvariant();
+            string value = label.Trim().Replace('_', ' ').ToLowerInvariant();
             if (value == "dock" || value.EndsWith(" docks", StringComparison.Ordinal) || value == "docks" ||
                 value.EndsWith(" dock", StringComparison.Ordinal) || value == "harbor" || value == "harbour" ||
                 value.EndsWith(" harbor", StringComparison.Ordinal) || value.EndsWith(" harbour", StringComparison.Ordinal)) {

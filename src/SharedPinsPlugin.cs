@@ -34,7 +34,7 @@ namespace PelraNix
         private readonly Dictionary<string, Minimap.PinData> knownPortMarkers = new(); private readonly HashSet<Minimap.PinData> addedPortMarkers = new(), pickerPortMarkers = new();
         private readonly Dictionary<string, (Component Container, Minimap.PinData Pin, PinRecord Record)> artisanWater = new();
         private readonly List<ZDO> galleons = new();
-        private HarmonyLib.Harmony portHarmony; private FieldInfo portType, portEntries, portEntryPin, portEntryInfo, portInfoPosition, portNativeAnchor, portPreview, talmevikPinViews, talmevikPinIcon, mapLocationPins, mapMode, mapVisibility, dungeonTypeForPorts;
+        private Harmony portHarmony; private FieldInfo portType, portEntries, portEntryPin, portEntryInfo, portInfoPosition, portNativeAnchor, portPreview, talmevikPinViews, talmevikPinIcon, mapLocationPins, mapMode, mapVisibility, dungeonTypeForPorts;
         private MethodInfo portsOpen, portClick, portNear, getPorts, isKnownPort; private ConstructorInfo portIdConstructor; private int portNameKey, portGuidKey; private Minimap portMinimap; private Player portPlayer;
         private float nextPortRefresh, nextPortBind;
         private bool portBindingAttempted, pickerWasOpen;
@@ -182,7 +182,7 @@ namespace PelraNix
         private static bool LetAioHandlePortNameInput(Vector3 __0) { var self=Instance; return self==null || !self.IsPortPickerOpen || self.portNear.Invoke(null,new object[]{__0})==null; }
         private void UpdatePickerPins(Minimap map) {
             var type=EnsurePortType(map); Minimap.PinData nearest=null; float nearestDistance=float.MaxValue;
-            foreach(var entry in (System.Collections.IEnumerable)portEntries.GetValue(null)) { var pin=(Minimap.PinData)portEntryPin.GetValue(entry); if(pin==null) continue;
+            foreach(var entry in (IEnumerable)portEntries.GetValue(null)) { var pin=(Minimap.PinData)portEntryPin.GetValue(entry); if(pin==null) continue;
                 // An entry is retyped and moved to its port position the first time it is seen, or
                 // when something changed its type.
                 if(pickerPortMarkers.Add(pin)||pin.m_type!=type) {pin.m_type=type;pin.m_pos=(Vector3)portInfoPosition.GetValue(portEntryInfo.GetValue(entry));ui.Refresh(map,pin,true);}
@@ -214,7 +214,7 @@ namespace PelraNix
         private void RefreshKnownPortPins(Minimap map,Player player) {
             var type=EnsurePortType(map); var markers=(Dictionary<Vector3,Minimap.PinData>)mapLocationPins.GetValue(map); var anchor=(Sprite)portNativeAnchor.GetValue(null);
             var activeIds=new HashSet<string>(StringComparer.Ordinal); var matchedPins=new HashSet<Minimap.PinData>();
-            foreach(ZDO zdo in (System.Collections.IEnumerable)getPorts.Invoke(null,null)) {
+            foreach(ZDO zdo in (IEnumerable)getPorts.Invoke(null,null)) {
                 // Ports without a GUID or name, and repeats of a GUID, are skipped.
                 string guid=zdo.GetString(portGuidKey,""),name=zdo.GetString(portNameKey,""); if(string.IsNullOrEmpty(guid)||string.IsNullOrEmpty(name)||activeIds.Contains(guid)) continue;
                 object port=portIdConstructor.Invoke(new object[]{guid,name}); if(!(bool)isKnownPort.Invoke(null,new[]{player,port})) continue;
@@ -262,7 +262,7 @@ namespace PelraNix
         }
         private static void StylePortPins(Minimap __instance) {
             var self=Instance; var anchor=self.PortDisplaySprite(); if(!anchor) return;
-            var views=(System.Collections.IDictionary)self.talmevikPinViews.GetValue(null);
+            var views=(IDictionary)self.talmevikPinViews.GetValue(null);
             foreach(var pin in self.ui.MapPins(__instance)) {
                 if(pin.m_uiElement&&self.IsPortMarker(pin)) {
                     // Picker entries are forced visible even when their type would hide them.
@@ -272,7 +272,7 @@ namespace PelraNix
             }
         }
         private static void CopyPortHighlight() {
-            var self=Instance; var views=(System.Collections.IDictionary)self.talmevikPinViews.GetValue(null);
+            var self=Instance; var views=(IDictionary)self.talmevikPinViews.GetValue(null);
             foreach(var pin in self.pickerPortMarkers) if(pin.m_iconElement&&views[pin] is object view&&self.talmevikPinIcon.GetValue(view) is UnityEngine.UI.Image icon&&icon)icon.color=pin.m_iconElement.color;
         }
         /// <summary>
@@ -441,7 +441,7 @@ namespace PelraNix
         private object GetEntry(PinRecord record) {
             if(!ui.OwnPlayerLoaded) return null;
             // For example, X 101.6 and Z -20.4 give the key "d102_-20".
-            return ui.Known[("d"+Mathf.RoundToInt(record.X)+"_"+Mathf.RoundToInt(record.Z))];
+            return ui.Known["d"+Mathf.RoundToInt(record.X)+"_"+Mathf.RoundToInt(record.Z)];
         }
         private void ReconcileNativeOreMarkers(Minimap map) {
             if(!ui.OwnPlayerLoaded) return; bool recordsChanged=false;
