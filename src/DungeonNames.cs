@@ -184,12 +184,12 @@ namespace PelraNix {
         private static bool TryReadRockAreas(string encoded, float areaMaximum, out double total, out double maximum) {
             total = maximum = 0;
             if (string.IsNullOrEmpty(encoded) || float.IsNaN(areaMaximum) || float.IsInfinity(areaMaximum) || areaMaximum <= 0f) return false;
-            byte[] b;
-            try { b = Convert.FromBase64String(encoded); } catch (FormatException) { return false; }
-            if (b.Length < 8 || (b.Length - 4) % 4 != 0) return false;
-            using (System.IO.BinaryReader reader = new System.IO.BinaryReader(new System.IO.MemoryStream(b, false))) {
+            byte[] bytes;
+            try { bytes = Convert.FromBase64String(encoded); } catch (FormatException) { return false; }
+            if (bytes.Length < 8 || (bytes.Length - 4) % 4 != 0) return false;
+            using (System.IO.BinaryReader reader = new System.IO.BinaryReader(new System.IO.MemoryStream(bytes, false))) {
                 int areas = reader.ReadInt32();
-                if (areas != (b.Length - 4) / 4) return false;
+                if (areas != (bytes.Length - 4) / 4) return false;
                 for (int index = 0; index < areas; index++) {
                     float health = reader.ReadSingle();
                     if (float.IsNaN(health) || float.IsInfinity(health)) return false;

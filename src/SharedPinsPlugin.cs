@@ -854,7 +854,7 @@ namespace PelraNix
             if(owner==0||!prefab||!prefab.GetComponent<TombStone>())return;
             self.recoveredGraves.Add((owner,token));
             var marker=self.store.Pins.Values.FirstOrDefault(pin=>pin.MatchesGrave(owner,token));
-            if(marker==null||!self.store.DeleteManual(marker.Id,marker.Revision,out var deleted))return;
+            if(marker==null||!self.store.DeleteManual(marker.Id,marker.Revision,out _))return;
             self.RecordChange(marker.Id,null);
         }
         private void InstallHooks() {
